@@ -1,0 +1,8 @@
+namespace ISPCore.Packet
+{
+    public enum ConnectorType
+    {
+        SerialConnector,
+        USBConnector,
+    }
+}

@@ -1,0 +1,10 @@
+/*
+ * Declares LogEvent, a callback handed a single LogUnit that returns nothing.
+ */
+using System.Runtime.CompilerServices;
+using ISPCore.Properties;
+
+namespace net.talrotix.Util
+{
+	public delegate void LogEvent(LogUnit logUnit);
+}
