@@ -151,7 +151,7 @@ namespace Org.BouncyCastle.Crypto.Engines
 			A[2] = LeftLoopShift(AS[2], 16);
 			// Rotations of 0 or 24 reach LeftLoopShift, where a shift of 0 also shifts right by
 			// 32; C# masks that count to 0, so rotate-by-0 yields r | r, which is r.
-			A[3] = LeftLoopShift(AS[3], 23);
+			A[3] = LeftLoopShift(AS[3], 24);
 
 			UInt32[] XK = new UInt32[4];
 			XK[0] = K[0] ^ MK[0];

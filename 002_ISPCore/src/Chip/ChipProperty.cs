@@ -243,6 +243,7 @@ namespace ISPCore.Chip
                 this.IsSupportFirmwareEncryption = inherit.IsSupportFirmwareEncryption;
                 this.IsSupportChipStage = inherit.IsSupportChipStage;
                 this.IsSupportFlashPartialEncryption = inherit.IsSupportFlashPartialEncryption;
+                this.IsSupportDataRegion = inherit.IsSupportDataRegion;
                 this.IsSupportSecurity = inherit.IsSupportSecurity;
                 this.Core = inherit.Core;
                 // The table and the arrays below are shared by reference with the parent.

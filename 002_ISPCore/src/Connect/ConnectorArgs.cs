@@ -1,10 +1,11 @@
 /*
  * Carries a connector event's reason, state and sender. Constructing it at once starts the handler
- * through BeginInvoke, so a null handler throws.
+ * on a thread-pool thread with Task.Run; with a null handler that task faults and nothing is told.
  */
 namespace ISPCore.Connect
 {
     using System;
+    using System.Threading.Tasks;
 
     public class ConnectorArgs : EventArgs
     {
@@ -17,7 +18,7 @@ namespace ISPCore.Connect
             this.Reason = reason;
             this.State = state;
             this.Sender = sender;
-            handler.BeginInvoke(this, null, null);
+            Task.Run(() => handler(this));
         }
     }
 }

@@ -113,7 +113,7 @@ namespace ISPCore.Connect
         }
 
         /// <summary>
-        /// The ConnectorArgs constructor calls BeginInvoke on Event, so handlers run on a
+        /// The ConnectorArgs constructor starts Event with Task.Run, so handlers run on a
         /// thread-pool thread after this returns and may see later state changes. Event must be
         /// assigned before any event is raised.
         /// </summary>
@@ -388,7 +388,7 @@ namespace ISPCore.Connect
                 {
                     WPacketDownload writePacket = (WPacketDownload) task.WritePacket;
                     writePacket.NackInfo = info;
-                    this.CreateEvent(task.Result ? EventReason.Downloaded : EventReason.DownloadError, writePacket);
+                    this.CreateEvent(task.Result ? EventReason.DownloadAck : EventReason.DownloadNack, writePacket);
                     break;
                 }
                 // A successful wafer update advances the stored stage by one, so StageValue 1
@@ -512,7 +512,7 @@ namespace ISPCore.Connect
                 case Header.EncryptFirmware:
                     // The event state is either the encrypted bytes (byte[]) or the error string,
                     // so handlers must check its type.
-                    this.CreateEvent(EventReason.EncryptedFirmware, (info == null) ? (object) packet2.Data : info);
+                    this.CreateEvent(EventReason.Encrypted, (info == null) ? (object) packet2.Data : info);
                     break;
 
                 case Header.VCPCompleted:

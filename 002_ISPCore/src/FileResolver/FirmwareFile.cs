@@ -637,7 +637,7 @@ namespace ISPCore.FileResolver
 
             // The package is written next to the source file under the same base name, and
             // FileMode.Create overwrites any existing package.
-            string path = FileDirectory + "\\" + Path.GetFileNameWithoutExtension(OriginFileName) + extension;
+            string path = Path.Combine(FileDirectory, Path.GetFileNameWithoutExtension(OriginFileName) + extension);
 
             var fileStream = new FileStream(path, System.IO.FileMode.Create);
             fileStream.Write(package.ToArray(), 0, package.Count);

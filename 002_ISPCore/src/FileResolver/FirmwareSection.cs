@@ -34,7 +34,7 @@ namespace ISPCore.FileResolver
             {
                 Start = Start,
                 Size = Size,
-                Binary = mergeSection.Binary
+                Binary = Binary
             };
 
             if (this.Equals(mergeSection)) return merged;

@@ -3,7 +3,6 @@
  * and answered by 0x20.
  */
 using ISPCore.Chip;
-using ISPCore.Crypto;
 using ISPCore.Util;
 using net.talrotix.Util;
 

@@ -8,7 +8,6 @@
  * reply.
  */
 using ISPCore.Chip;
-using ISPCore.Crypto;
 using ISPCore.Util;
 using net.talrotix.Util;
 using System;

@@ -116,9 +116,9 @@ namespace ISPCore.Packet
                 ChipSeriesValue = BitConverter.ToUInt32(buffer, 32);
 
                 DeviceSNByte = buffer.Skip(36).Take(16).ToArray();
-                DeviceTimeout = BitConverter.ToUInt16(buffer, 50);
-                DeviceCheckMap = BitConverter.ToUInt16(buffer, 52);
-                DeviceKeyInfo = BitConverter.ToUInt32(buffer, 54);
+                DeviceTimeout = BitConverter.ToUInt16(buffer, 52);
+                DeviceCheckMap = BitConverter.ToUInt16(buffer, 54);
+                DeviceKeyInfo = BitConverter.ToUInt32(buffer, 56);
                 DeviceAuthCount = BitConverter.ToUInt32(buffer, 60);
 
                 // Only these two series map to a name. Any other series leaves ChipIndexName as it

@@ -188,9 +188,9 @@ namespace ISPCore.Packet
                     {
                         buffer.Add(EncryptMapS021);
                     }
-                    // Every core except S022 takes the else branch, which appends the S023 map and
-                    // 16 zero bytes.
-                    if (Chip.Core == CoreEnum.S022)
+                    // The maps are alternatives: S021 and S022 take their own, and every other
+                    // core takes the S023 map and 16 zero bytes.
+                    else if (Chip.Core == CoreEnum.S022)
                     {
                         buffer.Add(EncryptMapS022);
                     }else{
@@ -199,7 +199,7 @@ namespace ISPCore.Packet
                     }
 
                     if(Chip.IsOTPKeyNeeded){
-                        buffer.Add(EncryptMapS021);
+                        buffer.AddRange(OtpKey);
                     }
 
                     // Ends with the 32-byte hash of the padded key and then the flash key field.

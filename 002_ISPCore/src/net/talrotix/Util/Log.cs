@@ -2,7 +2,6 @@
  * Declares LogEvent, a callback handed a single LogUnit that returns nothing.
  */
 using System.Runtime.CompilerServices;
-using ISPCore.Properties;
 
 namespace net.talrotix.Util
 {
