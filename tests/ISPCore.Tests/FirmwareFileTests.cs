@@ -161,9 +161,9 @@ public sealed class FirmwareFileTests : IDisposable
         File.WriteAllBytes(package, bytes);
         Assert.Throws<FileFormatException>(() => new FirmwareFile().Import(package));
 
-        File.Move(Path.Combine(Folder, "app.bin"), Path.Combine(Folder, "app.sig"));
-        File.WriteAllBytes(Path.Combine(Folder, "app.sig"), File.ReadAllBytes(firmware.Package(firmware.Header)));
-        Assert.Throws<FileFormatException>(() => new FirmwareFile().Import(Path.Combine(Folder, "app.sig")));
+        string unsignedAsSig = Path.Combine(Folder, "app.sig");
+        File.Copy(firmware.Package(firmware.Header), unsignedAsSig);
+        Assert.Throws<FileFormatException>(() => new FirmwareFile().Import(unsignedAsSig));
     }
 
     private static SecureRandom SeededRandom()
