@@ -66,6 +66,7 @@ public static class Program
             if (args.Length > 2)
             {
                 firmware.ImportKey(args[2]);
+                firmware.Key.SM2ID = chip.SM2ID;
                 firmware.UpdateSignedHeader();
                 header = firmware.SignedHeader;
             }

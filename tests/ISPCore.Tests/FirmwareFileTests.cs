@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -42,15 +43,16 @@ public sealed class FirmwareFileTests : IDisposable
     }
 
     /// <summary>
-    /// A .bin of Image placed at MH2457's flash load address with its header built.
+    /// A .bin of Image placed in MH2457's flash, by default at its load address, with its header
+    /// built.
     /// </summary>
-    private FirmwareFile BinWithHeader(uint hashOption)
+    private FirmwareFile BinWithHeader(uint hashOption, uint address = 0x8001000)
     {
         string path = Path.Combine(Folder, "app.bin");
         File.WriteAllBytes(path, Image);
         var firmware = new FirmwareFile();
         firmware.Import(path);
-        firmware.Address = 0x8001000;
+        firmware.Address = address;
         firmware.HashOption = hashOption;
         Assert.True(firmware.FetchStorages(Chips.GetChip("MH2457", false).Storages));
         firmware.UpdateHeader();
@@ -144,7 +146,7 @@ public sealed class FirmwareFileTests : IDisposable
     [Fact]
     public void APackageImportsBackToTheSameHeaderAndImageAndADamagedOneIsRefused()
     {
-        FirmwareFile firmware = BinWithHeader(2);
+        FirmwareFile firmware = BinWithHeader(2, 0x8002000);
         string package = firmware.Package(firmware.Header);
 
         Assert.Equal(Path.Combine(Folder, "app.usig"), package);
@@ -152,7 +154,7 @@ public sealed class FirmwareFileTests : IDisposable
         imported.Import(package);
         Assert.Equal(firmware.Header, imported.Header);
         Assert.Equal(Image, imported.SectionList.Single().Binary);
-        Assert.Equal(0x8001000u, imported.Address);
+        Assert.Equal(0x8002000u, imported.Address);
         Assert.Equal(2u, imported.HashOption);
         Assert.False(imported.UpdateHeader());
 
@@ -164,6 +166,10 @@ public sealed class FirmwareFileTests : IDisposable
         string unsignedAsSig = Path.Combine(Folder, "app.sig");
         File.Copy(firmware.Package(firmware.Header), unsignedAsSig);
         Assert.Throws<FileFormatException>(() => new FirmwareFile().Import(unsignedAsSig));
+
+        // The storages fetched for the .bin (flash loaded from 0x8001000) do not place the package.
+        firmware.Import(package);
+        Assert.Equal(0x8002000u, firmware.Address);
     }
 
     private static SecureRandom SeededRandom()
@@ -197,6 +203,9 @@ public sealed class FirmwareFileTests : IDisposable
         generator.Init(new KeyGenerationParameters(SeededRandom(), 2048));
         AsymmetricCipherKeyPair pair = generator.GenerateKeyPair();
         FirmwareFile firmware = BinWithHeader(2);
+        // Under this key, version 89 signs to a value whose first byte is zero.
+        firmware.Version = 89;
+        firmware.UpdateHeader();
         firmware.ImportKey(WritePem("rsa.pem", pair.Private));
 
         Assert.Equal("RSA2048", firmware.Key.KeyTypeName);
@@ -204,6 +213,7 @@ public sealed class FirmwareFileTests : IDisposable
 
         byte[] signed = firmware.SignedHeader;
         Assert.Equal(260, signed.Length);
+        Assert.Equal(0, signed[4]);
         Assert.Equal(firmware.Header.Take(4), signed.Take(4));
         var publicKey = (RsaKeyParameters)pair.Public;
         byte[] raw = RSAEnginLite.DecryptBytes(signed.Skip(4).ToArray(), new RSAParameters
@@ -242,14 +252,55 @@ public sealed class FirmwareFileTests : IDisposable
             Assert.Equal(24 + 2 * c.Width + 4, signed.Length);
             Assert.Equal(firmware.Header.Take(24), signed.Take(24));
             Assert.Equal(CRC.CalculateCRC32(signed, 4, 20 + 2 * c.Width), BitConverter.ToUInt32(signed, 24 + 2 * c.Width));
-            byte[] der = new DerSequence(
-                new DerInteger(new Org.BouncyCastle.Math.BigInteger(1, signed, 24, c.Width)),
-                new DerInteger(new Org.BouncyCastle.Math.BigInteger(1, signed, 24 + c.Width, c.Width))).GetEncoded();
             ISigner verifier = c.Algorithm == null ? new SM2Signer() : SignerUtilities.GetSigner(c.Algorithm);
             verifier.Init(false, c.Algorithm == null ? new ParametersWithID(pair.Public, id) : (ICipherParameters)pair.Public);
-            verifier.BlockUpdate(Image, 0, Image.Length);
-            Assert.True(verifier.VerifySignature(der), c.Name);
+            Assert.True(SignsImage(verifier, signed, c.Width), c.Name);
         }
+    }
+
+    /// <summary>
+    /// Whether the r||s of an EC signed header, each width bytes from offset 24, signs Image.
+    /// </summary>
+    private static bool SignsImage(ISigner verifier, byte[] signed, int width)
+    {
+        byte[] der = new DerSequence(
+            new DerInteger(new Org.BouncyCastle.Math.BigInteger(1, signed, 24, width)),
+            new DerInteger(new Org.BouncyCastle.Math.BigInteger(1, signed, 24 + width, width))).GetEncoded();
+        verifier.BlockUpdate(Image, 0, Image.Length);
+        return verifier.VerifySignature(der);
+    }
+
+    [Fact]
+    public void TheExampleSignsAnSm2HeaderUnderTheConnectedChipsId()
+    {
+        // A 29-byte S023 reply whose serial starts with "2020C" is read as MH2020C, which has an SM2 ID.
+        string mh2020c = "01" + "32303230430000000000000000000000" + "41040000" + "33323053" + "00000000";
+        AsymmetricCipherKeyPair pair = EcKeyPair(GMObjectIdentifiers.sm2p256v1);
+        string key = WritePem("sm2.pem", new Pkcs8Generator(pair.Private));
+        string bin = Path.Combine(Folder, "app.bin");
+        File.WriteAllBytes(bin, Image);
+
+        string output;
+        using (var link = new Link(chip => chip.ChipReply = Hex.GetBytes(mh2020c), false))
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "ISPExample.dll"), link.Port, bin, key })
+            {
+                start.ArgumentList.Add(arg);
+            }
+            using (Process example = Process.Start(start))
+            {
+                output = example.StandardOutput.ReadToEnd();
+                example.WaitForExit();
+                Assert.Equal(0, example.ExitCode);
+            }
+        }
+
+        const string Logged = "log Debug: Enc Header: ";
+        byte[] signed = Hex.GetBytes(output.Split('\n').Single(line => line.StartsWith(Logged)).Substring(Logged.Length).Trim());
+        var verifier = new SM2Signer();
+        verifier.Init(false, new ParametersWithID(pair.Public, Chips.GetChip("MH2020C", false).SM2ID));
+        Assert.True(SignsImage(verifier, signed, 32));
     }
 
     [Fact]

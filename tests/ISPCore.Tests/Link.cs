@@ -20,7 +20,12 @@ public sealed class Link : IDisposable
     private readonly string Folder = Path.Combine(Path.GetTempPath(), "isp-link-" + Guid.NewGuid().ToString("N"));
     private readonly List<ConnectorArgs> Events = new List<ConnectorArgs>();
 
-    public Link(Action<ChipStandIn> configure = null)
+    /// <summary>
+    /// The library's end of the pair; with connect false it is left for another program to open.
+    /// </summary>
+    public string Port => Folder + "/A";
+
+    public Link(Action<ChipStandIn> configure = null, bool connect = true)
     {
         Directory.CreateDirectory(Folder);
         Socat = Process.Start("socat", $"pty,raw,echo=0,link={Folder}/A pty,raw,echo=0,link={Folder}/B");
@@ -39,7 +44,10 @@ public sealed class Link : IDisposable
                 Monitor.PulseAll(Events);
             }
         };
-        Connector.Connect(Folder + "/A");
+        if (connect)
+        {
+            Connector.Connect(Port);
+        }
     }
 
     public void Handshake()

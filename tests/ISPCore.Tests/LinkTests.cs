@@ -201,6 +201,7 @@ public class LinkTests
             link.Connector.SendCommand(Header.FlashID, null);
             link.Connector.SendReady();
             Assert.False(link.Connector.CanSendCommand);
+            Assert.Null(link.Connector.SendCommand(Header.BootCheck, null));
 
             link.Connector.Disconnect("bye");
 

@@ -58,6 +58,10 @@ public class UtilTests
 
         Assert.Equal(new byte[] { 2 }.Concat(Enumerable.Range(1, 16).Select(i => (byte)i)), packet.GetBytes());
         Assert.Equal(0x21, packet.PacketHeader);
+        byte[] sn = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
+        Assert.True(packet.GetItem("ChipSN").TryParse(sn, out object parsed));
+        Assert.Equal(sn, parsed);
+        Assert.False(packet.GetItem("ChipSN").TryParse(sn, 1, out parsed));
         Assert.Null(PacketItem.VBytesFromBytes(new byte[3], 1, 4));
         Assert.Equal(new byte[] { 2, 3 }, PacketItem.VBytesFromBytes(new byte[] { 1, 2, 3 }, 1, 2));
     }

@@ -100,7 +100,7 @@ namespace ISPCore.Connect
         public Command SendCommand(Header header, object cmdobj, int timeout)
         {
             Command command = this.CMD.PackCommand(header, cmdobj);
-            if (timeout > command.CommandTimeout)
+            if (command != null && timeout > command.CommandTimeout)
             {
                 command.CommandTimeout = timeout;
             }

@@ -380,6 +380,8 @@ namespace ISPCore.FileResolver
                 rsa.Init(false, Key.AsymmetricKey);
                 message = message.Concat(new byte[rsa.GetInputBlockSize() - message.Length]).ToArray();
                 byte[] enc = rsa.ProcessBlock(message, 0, message.Length);
+                // The engine drops leading zero bytes of the result; put them back.
+                enc = new byte[message.Length - enc.Length].Concat(enc).ToArray();
 
                 var msg = new List<byte>();
                 msg.AddRange(Header.Take(4));
@@ -464,6 +466,7 @@ namespace ISPCore.FileResolver
             Binary = null;
             Header = null;
             SignedHeader = null;
+            FetchedStorages = new List<Chip.Storage>();
             
             SectionList = null;
 

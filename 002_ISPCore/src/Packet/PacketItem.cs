@@ -40,13 +40,12 @@ namespace ISPCore.Packet
         }
 
         public bool TryParse(byte[] bytes, int offset, out object value) {
-            value = null;
-            return true;
+            value = ToValueFunc(bytes, offset, Length);
+            return value != null;
         }
 
         public bool TryParse(byte[] bytes, out object value) {
-            value = null;
-            return false;
+            return TryParse(bytes, 0, out value);
         }
 
         public object GetValue() {
