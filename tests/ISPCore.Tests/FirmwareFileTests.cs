@@ -121,6 +121,9 @@ public sealed class FirmwareFileTests : IDisposable
         Assert.Equal(new byte[] { 1, 2, 0xFF, 0xFF, 3 }, flash.Binary);
         Assert.Equal(0x20018200u, firmware.FetchedStorages[1].LoadSection.Start);
         Assert.True(firmware.UpdateHeader() && firmware.Header.Length == 100);
+        var imported = new FirmwareFile();
+        imported.Import(firmware.Package(firmware.Header));
+        Assert.Equal(firmware.Header, imported.Header);
         Assert.False(new FirmwareFile().FetchStorages(new Storage[0]));
     }
 
@@ -255,6 +258,7 @@ public sealed class FirmwareFileTests : IDisposable
             ISigner verifier = c.Algorithm == null ? new SM2Signer() : SignerUtilities.GetSigner(c.Algorithm);
             verifier.Init(false, c.Algorithm == null ? new ParametersWithID(pair.Public, id) : (ICipherParameters)pair.Public);
             Assert.True(SignsImage(verifier, signed, c.Width), c.Name);
+            Assert.Equal(Path.Combine(Folder, "app.sig"), firmware.Package(signed));
         }
     }
 

@@ -46,6 +46,21 @@ public class LinkTests
     }
 
     [Fact]
+    public void AHandshakeLeftUnansweredDisconnectsAndStopsReportingProgress()
+    {
+        using (var link = new Link())
+        {
+            // Without step 1 the chip stand-in leaves step 2 unanswered until its 5000 ms timeout.
+            link.Connector.SendCommand(Header.SerialHandshake2, null);
+            link.Connector.SendReady();
+
+            Assert.Equal("Handshake check failed!", link.WaitFor(EventReason.Disconnected, 8000).State);
+            System.Threading.Thread.Sleep(300);
+            Assert.All(link.WaitAll(EventReason.Connecting, 1), e => Assert.True((double)e.State < 1.0));
+        }
+    }
+
+    [Fact]
     public void UsbDiskHandshakeIdentifiesTheChipFromOneReply()
     {
         using (var link = new Link())

@@ -244,6 +244,7 @@ namespace ISPCore.Connect
                                     task.Result = false;
                                     CMD.ClearTask();
                                     TaskEvent(task);
+                                    break;
                                 }
                             }
 

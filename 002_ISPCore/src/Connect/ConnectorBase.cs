@@ -214,6 +214,8 @@ namespace ISPCore.Connect
                                         command.Result = false;
                                         this.CMD.ClearTask();
                                         this.TaskEvent(command);
+                                        // The command has ended, so no progress event and no resend.
+                                        break;
                                     }
                                     // Progress is the fraction of the timeout used so far; for
                                     // example, 1500 ms of a 3000 ms timeout gives 0.5.

@@ -18,7 +18,7 @@ namespace ISPCore.Connect {
             // The handler runs asynchronously on a thread pool thread, so subscribers may see this
             // object before the caller continues, and exceptions in the handler are not reported
             // here.
-            handler.BeginInvoke(this, null, null);
+            System.Threading.Tasks.Task.Run(() => handler(this));
         }
     }
     /// <summary>

@@ -373,8 +373,8 @@ namespace ISPCore.FileResolver
             {
                 // The header after its 4-byte marker is zero-padded to the engine's input block
                 // size and run through the raw RSA private-key operation, then the marker is put
-                // back in front. Package treats only a 260-byte header as signed, e.g. 4 + 256
-                // bytes from a 2048-bit key.
+                // back in front. A 2048-bit key gives 4 + 256 = 260 bytes, which fills Package's
+                // header slot.
                 byte[] message = Header.Skip(4).ToArray();
                 RsaEngine rsa = new RsaEngine();
                 rsa.Init(false, Key.AsymmetricKey);
@@ -521,7 +521,7 @@ namespace ISPCore.FileResolver
                 binaryReader.Close(); fileStream.Close();
 
                 //Check CRC32 Valid
-                if ((length > 312) && (CRC.CalculateCRC32(buffer, 0, length - 4) != BitConverter.ToUInt32(buffer, length - 4)))
+                if ((length < 312) || (CRC.CalculateCRC32(buffer, 0, length - 4) != BitConverter.ToUInt32(buffer, length - 4)))
                 {
                     throw new System.IO.FileFormatException("固件包CRC32校验失败!");
                 }
@@ -532,15 +532,15 @@ namespace ISPCore.FileResolver
                 bool isSigned = buffer[45] == 0x01;
 
                 // A signed package must be .sig and supplies the whole 260-byte slot. An unsigned
-                // one must be .usig and supplies 92 bytes, the single-storage header size. Any
-                // mismatch throws.
+                // one must be .usig and supplies 92 bytes for one storage or 100 with the backup
+                // fields, whichever ends in the header's CRC32. Any mismatch throws.
                 if (isSigned && filetype.Equals(".sig"))
                 {
                     SignedHeader = buffer.Skip(48).Take(260).ToArray();
                 }
                 else if (!isSigned && filetype.Equals(".usig"))
                 {
-                    Header = buffer.Skip(48).Take(92).ToArray();
+                    Header = buffer.Skip(48).Take(CRC.CalculateCRC32(buffer, 52, 84) == BitConverter.ToUInt32(buffer, 136) ? 92 : 100).ToArray();
                 }
                 else
                 {
@@ -613,9 +613,9 @@ namespace ISPCore.FileResolver
                 binarys = EncryptBinary.ToArray();
             }
 
-            // Only a 260-byte header counts as signed, and the same test picks the .sig or .usig
-            // extension.
-            byte isSigned = (header.Length == 260 ? (byte)1 : (byte)0);
+            // Only SignedHeader counts as signed, whatever its length, and the same test picks the
+            // .sig or .usig extension.
+            byte isSigned = (header == SignedHeader ? (byte)1 : (byte)0);
             byte isProtected = (byte)(IsProtected ? 1 : 0);
 
             package.AddRange(FileTypeHeader);
@@ -636,7 +636,7 @@ namespace ISPCore.FileResolver
 
             package.AddRange(BitConverter.GetBytes(CRC.CalculateCRC32(package, 0, package.Count)));
 
-            var extension = header.Length == 260 ? ".sig" : ".usig";
+            var extension = header == SignedHeader ? ".sig" : ".usig";
 
             // The package is written next to the source file under the same base name, and
             // FileMode.Create overwrites any existing package.

@@ -281,8 +281,8 @@ namespace ISPCore.Packet
                 {
                     ChipIndexName = "MH1903";
                     // For any other series the model is MH1903, and the series word is replaced by
-                    // the value BitConverter reads from the ASCII bytes of "S031".
-                    ChipSeriesValue = BitConverter.ToUInt32(Encoding.ASCII.GetBytes("S031"), 0);
+                    // the one that ChipSeries reads as "S031" (its bytes in reverse).
+                    ChipSeriesValue = BitConverter.ToUInt32(Encoding.ASCII.GetBytes("S031").Reverse().ToArray(), 0);
                 }
                 ChipTimeout = BitConverter.ToUInt16(buffer, 17);
                 BootVersionValue = BitConverter.ToUInt16(buffer, 19);

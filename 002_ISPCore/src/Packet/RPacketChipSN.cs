@@ -253,7 +253,7 @@ namespace ISPCore.Packet
                 {
                     // For this layout the series is replaced by a fixed ASCII value, and the boot
                     // version is only 16 bits.
-                    this.ChipSeriesValue = BitConverter.ToUInt32(Encoding.ASCII.GetBytes("S031"), 0);
+                    this.ChipSeriesValue = BitConverter.ToUInt32(Encoding.ASCII.GetBytes("S031").Reverse().ToArray(), 0);
                     this.ChipTimeout = BitConverter.ToUInt16(buffer, 17);
                     this.BootVersionValue = BitConverter.ToUInt16(buffer, 19);
                     this.ChipIndexName = "MH1903";

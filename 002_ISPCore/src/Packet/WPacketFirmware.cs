@@ -456,20 +456,32 @@ namespace ISPCore.Packet
 
             if (FirmwareType == ".bin" || FirmwareType == ".hex")
             {
-                //启动区间检查
-                if (IsCheckSection && FWSection == SectionType.None)
-                {
-                    FirmwareReady = false;
-                    Log.warn("固件解析: 固件地址和长度不在RAM/Flash区间内！");
-                    IsUpdating = false;
-                    return;
-                }
-
                 // The unsigned header is always built first because the signed one is derived from
                 // it; a missing key file just leaves the signed one unbuilt.
                 if (GenNormalHeader())
                 {
-                    if (GenSignedHeader())
+                    //启动区间检查
+                    // Runs on the address and length that GenNormalHeader has just read.
+                    if (IsCheckSection && FWSection == SectionType.None)
+                    {
+                        FirmwareReady = false;
+                        Log.warn("固件解析: 固件地址和长度不在RAM/Flash区间内！");
+                        IsUpdating = false;
+                        return;
+                    }
+
+                    bool isSigned;
+                    try
+                    {
+                        isSigned = GenSignedHeader();
+                    }
+                    catch (Exception e1)
+                    {
+                        // A key that cannot be built or used leaves only the unsigned header.
+                        Log.error("固件解析: " + e1.GetType().ToString() + "->" + e1.Message);
+                        isSigned = false;
+                    }
+                    if (isSigned)
                         Log.info("固件解析: 生成签名固件信息。");
                     else
                         Log.info("固件解析: 生成未签名固件信息。");
@@ -773,6 +785,8 @@ namespace ISPCore.Packet
                 rawdata = rawdata.Concat(new byte[256 - rawdata.Count()]);
 
                 var encdata = RSAEnginLite.EncryptBytes(rawdata.ToArray(), vKey);
+                // The result drops its leading zero bytes; put them back to keep 256 bytes.
+                encdata = new byte[256 - encdata.Length].Concat(encdata).ToArray();
 
                 this.SignedHeader = NormalHeader.Take(4).Concat(encdata).ToArray();
             }
@@ -866,7 +880,7 @@ namespace ISPCore.Packet
                 return true;
             }
             Log.debug("固件解析: 签名固件信息->" + Hex.GetString(SignedHeader));
-            return true;
+            return SignedHeader != null;
         }
 
         private void GenPackage()
@@ -890,9 +904,9 @@ namespace ISPCore.Packet
         private void GenPackage(byte[] header)
         {
             byte eraser = IsEraserFullChipValue ? (byte)0x01 : (byte)0x00;
-            // Only a 260-byte header, the RSA-signed form of 4 plain bytes plus the 256-byte
-            // block, is flagged signed and saved as .sig.
-            byte signed = header.Length == 260 ? (byte)0x01 : (byte)0x00;
+            // Only SignedHeader, RSA (260 bytes) or SM2 (92 bytes), is flagged signed and saved as
+            // .sig.
+            byte signed = header == SignedHeader ? (byte)0x01 : (byte)0x00;
 
             var packageData = new List<byte>();
             // Package layout: type string zero-filled to 32 bytes, start at 32, version at 36,
@@ -915,7 +929,7 @@ namespace ISPCore.Packet
             packageData.AddRange(BinFileByte);
             packageData.AddRange(BitConverter.GetBytes(CRC.CalculateCRC32(packageData, 0, packageData.Count)));
 
-            string suffix = (header.Length == 260 ? ".sig" : ".usig");
+            string suffix = (header == SignedHeader ? ".sig" : ".usig");
             // Written next to the firmware under the same base name; an existing package of that
             // name is overwritten.
             string filepath = FirmwareDirectory + @"\" + Path.GetFileNameWithoutExtension(FirmwareFileName) + suffix;
@@ -959,8 +973,8 @@ namespace ISPCore.Packet
                 return false;
             }
 
-            // The CRC is checked only for packages longer than the fixed 312 bytes.
-            if (len > 312 && CRC.CalculateCRC32(data, 0, len - 4) != BitConverter.ToUInt32(data, len - 4))
+            // A package shorter than the fixed 312 bytes, or whose CRC fails, is refused.
+            if (len < 312 || CRC.CalculateCRC32(data, 0, len - 4) != BitConverter.ToUInt32(data, len - 4))
             {
                 Log.warn("固件解析: 固件包校验失败！停止解包！");
                 return false;
@@ -1024,7 +1038,7 @@ namespace ISPCore.Packet
 
             // Same cipher choice as BinFile. Under AES with zero padding a 92-byte header grows to
             // 96 bytes and a 260-byte header to 272.
-            if (LineKey != null && LineIV != null && LineKey.Length == 16 && LineIV.Length == 16)
+            if (data != null && LineKey != null && LineIV != null && LineKey.Length == 16 && LineIV.Length == 16)
             {
                 if (SignSM2Key == null)
                 {//AES
