@@ -276,9 +276,9 @@ namespace ISPCore.Chip
         /// </summary>
         public ChipProperty Clone()
         {
-            ChipProperty nullInstance = (ChipProperty)this.MemberwiseClone();
-            nullInstance.Storages = (Storage[])nullInstance.Storages.Clone();
-            return nullInstance;
+            ChipProperty clone = (ChipProperty)this.MemberwiseClone();
+            clone.Storages = (Storage[])clone.Storages.Clone();
+            return clone;
         }
 
         public string Name { get; private set; }

@@ -14,26 +14,24 @@ namespace ISPCore.Chip
 
         static Chips()
         {
-            Dictionary<string, ChipProperty> chipDictionary = ChipDictionary;
-            string key = "MH2457";
-            ChipProperty nullInstance = new ChipProperty("MH2457");
-            nullInstance.FlashOptionCount = 2;
-            nullInstance.IsFlashOptionIDNeeded = true;
-            nullInstance.IsSupportEraseBlock = true;
-            nullInstance.IsSupportVCP = true;
+            ChipProperty mh2457 = new ChipProperty("MH2457");
+            mh2457.FlashOptionCount = 2;
+            mh2457.IsFlashOptionIDNeeded = true;
+            mh2457.IsSupportEraseBlock = true;
+            mh2457.IsSupportVCP = true;
             // Flash is built as external (isInternal false) and its start moved to 0x8000000; SRAM
             // is 0x128000 bytes with its header at offset 0x18000.
-            nullInstance.Storages = new Storage[] { new Storage(StorageType.Flash, false) { Start = 0x8000000 }, new Storage(StorageType.SRAM, 0x128000, 0x18000) };
-            nullInstance.CheckBitMap = ChipProperty.CheckMapS023;
-            nullInstance.Core = CoreEnum.S034;
-            nullInstance.ChipSNSize = new int[] { 0x10 };
-            nullInstance.IsOTPKeyNeeded = false;
-            nullInstance.IsKeyEFirst = false;
-            nullInstance.IsFullPatchMode = false;
-            nullInstance.IsSupportProtection = true;
-            nullInstance.IsSupportFlashPartialEncryption = true;
-            nullInstance.IsProtectionAlignNeeded = true;
-            chipDictionary[key] = nullInstance;
+            mh2457.Storages = new Storage[] { new Storage(StorageType.Flash, false) { Start = 0x8000000 }, new Storage(StorageType.SRAM, 0x128000, 0x18000) };
+            mh2457.CheckBitMap = ChipProperty.CheckMapS023;
+            mh2457.Core = CoreEnum.S034;
+            mh2457.ChipSNSize = new int[] { 0x10 };
+            mh2457.IsOTPKeyNeeded = false;
+            mh2457.IsKeyEFirst = false;
+            mh2457.IsFullPatchMode = false;
+            mh2457.IsSupportProtection = true;
+            mh2457.IsSupportFlashPartialEncryption = true;
+            mh2457.IsProtectionAlignNeeded = true;
+            ChipDictionary["MH2457"] = mh2457;
             // MH1000 shares MH2457's Storage objects through the inherited array copy, while
             // MH2435 gets its own array with internal flash.
             ChipDictionary["MH1000"] = new ChipProperty(ChipDictionary["MH2457"], "MH1000") { IsSupportSecurity = false };
@@ -110,7 +108,7 @@ namespace ISPCore.Chip
         /// </summary>
         public static ChipProperty GetChip(string chipIndexName, bool isUserBootConnection)
         {
-            Logger.Debug("Chip index name: {0}.", new object[] { chipIndexName });
+            Logger.Debug("Chip index name: {0}.", chipIndexName);
             if (isUserBootConnection)
             {
                 chipIndexName = chipIndexName + "-UserBoot";

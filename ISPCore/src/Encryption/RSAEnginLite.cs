@@ -16,20 +16,18 @@ namespace ISPCore.Encryption
             {
                 return new byte[0];
             }
-            byte[] exponent = rsap.Exponent;
-            BigIntergerLite left = new BigIntergerLite(rsap.Modulus);
-            BigIntergerLite exp = new BigIntergerLite(exponent);
-            BigIntergerLite source2 = new BigIntergerLite(source);
-            return source2.modPow(exp, left).ToBytes();
+            BigIntergerLite modulus = new BigIntergerLite(rsap.Modulus);
+            BigIntergerLite exp = new BigIntergerLite(rsap.Exponent);
+            BigIntergerLite value = new BigIntergerLite(source);
+            return value.modPow(exp, modulus).ToBytes();
         }
 
         public static byte[] EncryptBytes(byte[] source, RSAParameters rsap)
         {
-            byte[] d = rsap.D;
-            BigIntergerLite left = new BigIntergerLite(rsap.Modulus);
-            BigIntergerLite exp = new BigIntergerLite(d);
-            BigIntergerLite source2 = new BigIntergerLite(source);
-            return source2.modPow(exp, left).ToBytes();
+            BigIntergerLite modulus = new BigIntergerLite(rsap.Modulus);
+            BigIntergerLite exp = new BigIntergerLite(rsap.D);
+            BigIntergerLite value = new BigIntergerLite(source);
+            return value.modPow(exp, modulus).ToBytes();
         }
     }
 }
