@@ -60,9 +60,6 @@ namespace ISPCore.Packet
                     if (WriteBufferList[0] != null)
                     {
                         bytes.AddRange(WriteBufferList[0]);
-                        string recvStr = System.DateTime.Now.ToLongTimeString()
-                                        + " >> " + Hex.GetString(WriteBufferList[0]) + "\r\n";
-                        byte[] recvbyte = System.Text.Encoding.UTF8.GetBytes(recvStr);
                         WriteBufferList.RemoveAt(0);
 
                     }
@@ -72,9 +69,6 @@ namespace ISPCore.Packet
                 else if (WriteBufferList.Count > 15)
                 {
                         bytes.AddRange(WriteBufferList[0]);
-                        string recvStr = System.DateTime.Now.ToLongTimeString()
-                                        + " >> " + Hex.GetString(WriteBufferList[0]) + "\r\n";
-                        byte[] recvbyte = System.Text.Encoding.UTF8.GetBytes(recvStr);
 
                         // With more than 15 frames queued, the head is returned and the oldest
                         // Count-15 entries are dropped, the head among them; for example, 20
