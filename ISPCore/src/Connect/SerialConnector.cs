@@ -8,6 +8,7 @@
 namespace ISPCore.Connect
 {
     using System.IO.Ports;
+    using System.Threading;
 
     public class SerialConnector : ConnectorBase
     {
@@ -67,8 +68,8 @@ namespace ISPCore.Connect
             {
                 lock (WriteTimerLock)
                 {
-                    this.ReadTimer.Change(-1, -1);
-                    this.WriteTimer.Change(-1, -1);
+                    this.ReadTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                    this.WriteTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     if (this.Port != null)
                     {
                         this.Port.Close();

@@ -42,8 +42,8 @@ namespace ISPCore.Packet
             // times, with no length and no CRC.
             switch (SendPacket.Header)
             {
-                case 0x7C:
-                case 0xF8:
+                case (byte)Header.SerialHandshake2:
+                case (byte)Header.SerialHandshake1:
                     return Enumerable.Repeat(SendPacket.Header, 100).ToArray();
             }
             // The frame is 4 header bytes, plus the data, plus 2 CRC bytes. For example, 3 data
