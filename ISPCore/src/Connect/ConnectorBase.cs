@@ -44,9 +44,9 @@ namespace ISPCore.Connect
         {
             this.PACK = new Packets();
             this.CMD = new Commands();
-            // A due time and period of -1 (Timeout.Infinite) create both timers stopped.
-            this.WriteTimer = new Timer(new TimerCallback(this.WriteThread), this, -1, -1);
-            this.ReadTimer = new Timer(new TimerCallback(this.PacketTimerThread), this, -1, -1);
+            // A due time and period of Timeout.Infinite create both timers stopped.
+            this.WriteTimer = new Timer(new TimerCallback(this.WriteThread), this, Timeout.Infinite, Timeout.Infinite);
+            this.ReadTimer = new Timer(new TimerCallback(this.PacketTimerThread), this, Timeout.Infinite, Timeout.Infinite);
         }
 
         public abstract void Connect(object device);
@@ -86,7 +86,7 @@ namespace ISPCore.Connect
             // command's timeout becomes at least 4000 ms.
             if ((header == Header.ChipUpdateNoSN) && (this.ConnectedChip != null) && (this.ConnectedChip.Core == CoreEnum.S023))
             {
-                this.WriteTimer.Change(-1, -1);
+                this.WriteTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 this.WriteTimer.Change(2000, 25);
                 return this.SendCommand(header, cmdobj, 4000);
             }
@@ -167,11 +167,11 @@ namespace ISPCore.Connect
 
                         case TaskState.Read:
                             // Any header of 0x80 or above counts as a reply frame.
-                            if (packet.Header >= 0x80)
+                            if (packet.Header >= (byte) Header.Ack)
                             {
                                 // Header 0x80 with first data byte 0x29 is a NACK. The next two
                                 // data bytes are kept as the error code and the command fails.
-                                if ((packet.Header == 0x80) && (packet.Data[0] == 0x29))
+                                if ((packet.Header == (byte) Header.Ack) && (packet.Data[0] == 0x29))
                                 {
                                     command.Result = false;
                                     command.NackCode = new byte[2];
@@ -204,7 +204,7 @@ namespace ISPCore.Connect
                                 // No usable reply yet, so measure how long the command has been
                                 // waiting.
                                 double totalMilliseconds = (DateTime.Now - this.PacketTimeStamp).TotalMilliseconds;
-                                double num2 = 0.0;
+                                double progress = 0.0;
                                 // A CommandTimeout of 0 means wait without limit; the progress
                                 // then stays 0.
                                 if (command.CommandTimeout != 0)
@@ -219,42 +219,42 @@ namespace ISPCore.Connect
                                     }
                                     // Progress is the fraction of the timeout used so far; for
                                     // example, 1500 ms of a 3000 ms timeout gives 0.5.
-                                    num2 = totalMilliseconds / ((double) command.CommandTimeout);
+                                    progress = totalMilliseconds / command.CommandTimeout;
                                 }
                                 // Both handshake steps map their own progress onto one overall
                                 // connecting bar and resend their frame on every tick until the
                                 // chip answers.
                                 if ((command.WriteHeader == Header.SerialHandshake1) || (command.WriteHeader == Header.SerialHandshake2))
                                 {
-                                    double[] numArray;
+                                    double[] progressSpan;
                                     switch (command.WriteHeader)
                                     {
                                         case Header.SerialHandshake1:
                                             // Handshake1 covers 0 to 0.8 of the bar and Handshake2
                                             // covers 0.8 to 1.0.
-                                            numArray = new double[] { 0.0, 0.8 };
+                                            progressSpan = new double[] { 0.0, 0.8 };
                                             break;
 
                                         case Header.SerialHandshake2:
-                                            numArray = new double[] { 0.8, 0.2 };
+                                            progressSpan = new double[] { 0.8, 0.2 };
                                             break;
 
                                         default:
-                                            numArray = new double[2];
+                                            progressSpan = new double[2];
                                             break;
                                     }
                                     // The fraction is scaled, then offset. At 0.5, Handshake2
                                     // gives 0.5 × 0.2 + 0.8 = 0.9 and Handshake1 gives 0.5 × 0.8 +
                                     // 0 = 0.4.
-                                    num2 = (num2 * numArray[1]) + numArray[0];
-                                    this.CreateEvent(EventReason.Connecting, num2);
+                                    progress = (progress * progressSpan[1]) + progressSpan[0];
+                                    this.CreateEvent(EventReason.Connecting, progress);
                                     this.PACK.AddWritebuffer(command.WriteData);
                                 }
                                 else if (command.WriteHeader == Header.EraseFlash)
                                 {
                                     // Erasing reports the raw fraction, so handlers get 0 when the
                                     // erase command has no timeout.
-                                    this.CreateEvent(EventReason.Erasing, num2);
+                                    this.CreateEvent(EventReason.Erasing, progress);
                                 }
                             }
                             break;
@@ -266,19 +266,19 @@ namespace ISPCore.Connect
         /// <summary>
         /// Runs once for each finished command and dispatches on the header that was sent. The sent
         /// frame and the reply are both decoded again here; when there was no reply (timeout or
-        /// NACK), packet2 keeps its default value.
+        /// NACK), replyPacket keeps its default value.
         /// </summary>
         private void TaskEvent(Command task)
         {
-            SCPUPacket.Packet packet = new SCPUPacket.Packet();
-            SCPUPacket.Packet packet2 = new SCPUPacket.Packet();
+            SCPUPacket.Packet sentPacket = new SCPUPacket.Packet();
+            SCPUPacket.Packet replyPacket = new SCPUPacket.Packet();
             if (task.WriteData != null)
             {
-                packet = SCPUPacket.PacketDecode(task.WriteData);
+                sentPacket = SCPUPacket.PacketDecode(task.WriteData);
             }
             if (task.ReadData != null)
             {
-                packet2 = SCPUPacket.PacketDecode(task.ReadData);
+                replyPacket = SCPUPacket.PacketDecode(task.ReadData);
             }
             // info is null on success; on failure it holds the NACK code in hex or a Timeout
             // message. Several events pass it as their state.
@@ -298,7 +298,7 @@ namespace ISPCore.Connect
                     else
                     {
                         // A null Chip from the parsed reply drops the connection as unsupported.
-                        rpacketdisksn = new RPacketDiskSN(packet2.Data, this.IsUserBootConnection);
+                        rpacketdisksn = new RPacketDiskSN(replyPacket.Data, this.IsUserBootConnection);
                         this.ConnectedChip = rpacketdisksn.Chip;
                         if (this.ConnectedChip == null)
                         {
@@ -332,7 +332,7 @@ namespace ISPCore.Connect
                     }
                     else
                     {
-                        rpacketchipsn = new RPacketChipSN(packet2.Data, this.IsUserBootConnection);
+                        rpacketchipsn = new RPacketChipSN(replyPacket.Data, this.IsUserBootConnection);
                         this.ConnectedChip = rpacketchipsn.Chip;
                         if (this.ConnectedChip == null)
                         {
@@ -358,7 +358,7 @@ namespace ISPCore.Connect
                     }
                     else
                     {
-                        rpacketdevicesn = new RPacketDeviceSN(packet2.Data);
+                        rpacketdevicesn = new RPacketDeviceSN(replyPacket.Data);
                         this.ConnectedChip.DeviceSN = rpacketdevicesn.DeviceSN;
                         this.CreateEvent(EventReason.ChipConnected);
                         this.CreateEvent(EventReason.ChipInfoChanged);
@@ -383,7 +383,7 @@ namespace ISPCore.Connect
                         this.CreateEvent(EventReason.EraseNack, info);
                         break;
                     }
-                    this.CreateEvent(EventReason.EraseAck, new WPacketEraseFlash(packet.Data));
+                    this.CreateEvent(EventReason.EraseAck, new WPacketEraseFlash(sentPacket.Data));
                     break;
 
                 case Header.FWData:
@@ -398,7 +398,7 @@ namespace ISPCore.Connect
                 case Header.WaferComplete:
                     if (!task.Result)
                     {
-                        Logger.Info("Wafer update failed!", new object[0]);
+                        Logger.Info("Wafer update failed!");
                     }
                     else
                     {
@@ -454,58 +454,58 @@ namespace ISPCore.Connect
                 case Header.CryptoCheck:
                     if (!task.Result)
                     {
-                        Logger.Error("Crypto check failed!", new object[0]);
+                        Logger.Error("Crypto check failed!");
                     }
                     else
                     {
                         // The result is the first two reply data bytes read by BitConverter as a
                         // UInt16 in the machine's byte order, which is little-endian on x86.
-                        this.CreateEvent(EventReason.CryptoChecked, BitConverter.ToUInt16(packet2.Data, 0));
+                        this.CreateEvent(EventReason.CryptoChecked, BitConverter.ToUInt16(replyPacket.Data, 0));
                     }
                     break;
 
                 case Header.ReadBootCheck:
                     if (!task.Result)
                     {
-                        Logger.Info("Read boot check result failed!", new object[0]);
+                        Logger.Info("Read boot check result failed!");
                         break;
                     }
                     // Two zero bytes in the reply data mean the self check passed; any other value
                     // means it failed.
-                    if ((packet2.Data[0] == 0) && (packet2.Data[1] == 0))
+                    if ((replyPacket.Data[0] == 0) && (replyPacket.Data[1] == 0))
                     {
-                        Logger.Info("Read success. Self check succeeded.", new object[0]);
+                        Logger.Info("Read success. Self check succeeded.");
                         break;
                     }
-                    Logger.Info("Read success. Self check failed.", new object[0]);
+                    Logger.Info("Read success. Self check failed.");
                     break;
 
                 case Header.BootCheck:
                     // A NACK or timeout also counts as failure. The short-circuit keeps
-                    // packet2.Data from being read when there was no reply.
-                    if (!task.Result || ((packet2.Data[0] != 0) || (packet2.Data[1] != 0)))
+                    // replyPacket.Data from being read when there was no reply.
+                    if (!task.Result || ((replyPacket.Data[0] != 0) || (replyPacket.Data[1] != 0)))
                     {
-                        Logger.Error("Boot check {0}!", new object[] { Logger.T("failed") });
+                        Logger.Error("Boot check {0}!", Logger.T("failed"));
                     }
                     else
                     {
-                        Logger.Info("Boot check {0}!", new object[] { Logger.T("succeeded") });
+                        Logger.Info("Boot check {0}!", Logger.T("succeeded"));
                     }
                     break;
 
                 case Header.FlashID:
                     if (!task.Result)
                     {
-                        Logger.Info("Flash ID read failed!", new object[0]);
+                        Logger.Info("Flash ID read failed!");
                     }
                     else
                     {
-                        this.CreateEvent(EventReason.GotFlashID, new RPacketFlashID(packet2.Data));
+                        this.CreateEvent(EventReason.GotFlashID, new RPacketFlashID(replyPacket.Data));
                     }
                     break;
 
                 case Header.WriteFlashOption:
-                    Logger.Info("The parameters of Flash write {0}!", new object[] { task.Result ? Logger.T("succeeded") : Logger.T("failed") });
+                    Logger.Info("The parameters of Flash write {0}!", task.Result ? Logger.T("succeeded") : Logger.T("failed"));
                     break;
 
                 case Header.LockRegion:
@@ -514,7 +514,7 @@ namespace ISPCore.Connect
                 case Header.EncryptFirmware:
                     // The event state is either the encrypted bytes (byte[]) or the error string,
                     // so handlers must check its type.
-                    this.CreateEvent(EventReason.Encrypted, (info == null) ? (object) packet2.Data : info);
+                    this.CreateEvent(EventReason.Encrypted, (info == null) ? (object) replyPacket.Data : info);
                     break;
 
                 case Header.VCPCompleted:
@@ -534,7 +534,7 @@ namespace ISPCore.Connect
                     break;
 
                 case Header.SetFlashKey:
-                    Logger.Info("Set flash key {0}!", new object[] { task.Result ? Logger.T("succeeded") : Logger.T("failed") });
+                    Logger.Info("Set flash key {0}!", task.Result ? Logger.T("succeeded") : Logger.T("failed"));
                     break;
 
                 case Header.SetSeed:
@@ -542,7 +542,7 @@ namespace ISPCore.Connect
                     break;
 
                 case Header.ImportSmKey:
-                    Logger.Info(task.Result ? "Key imported succeeded!" : "Key imported failed!", new object[0]);
+                    Logger.Info(task.Result ? "Key imported succeeded!" : "Key imported failed!");
                     break;
             }
         }
